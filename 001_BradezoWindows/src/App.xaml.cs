@@ -66,7 +66,9 @@ public partial class App : Application
         {
             var dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BradezoAIChatData");
             var credentials = new CredentialStore(dataDir);
-            var relay = new RelayClient(new Uri("https://chat-relay.example"), credentials, false);
+            // BRADEZO_RELAY_URL points the app at another relay, such as a stand-in on this machine.
+            var relayAddress = new Uri(Environment.GetEnvironmentVariable("BRADEZO_RELAY_URL") is { Length: > 0 } configured ? configured : "https://chat-relay.example");
+            var relay = new RelayClient(relayAddress, credentials, relayAddress.IsLoopback);
             var model = new MainViewModel(relay, new DraftStore(dataDir), dataDir, new System.Windows.Threading.DispatcherSynchronizationContext(Dispatcher), null);
             var window = new MainWindow(model);
             MainWindow = window;

@@ -210,6 +210,10 @@ public partial class MainWindow : Window
     {
         if (ready && e.AddedItems.Count > 0 && e.AddedItems[0] is ModelChoice m && m != vm.SelectedModel) await vm.SelectModelAsync(m);
     }
+    // Like the pickers above, these write back only a real pick, never the cleared selection of a
+    // list being replaced.
+    void Effort_Changed(object sender, SelectionChangedEventArgs e) { if (ready && e.AddedItems.Count > 0 && e.AddedItems[0] is string value) vm.SelectedEffort = value; }
+    void Project_Changed(object sender, SelectionChangedEventArgs e) { if (ready && e.AddedItems.Count > 0 && e.AddedItems[0] is ProjectChoice p && p != vm.SelectedProject) vm.SelectedProject = p; }
     /// <summary>
     /// PasswordChanged can fire during InitializeComponent, before DataContext is assigned in the
     /// constructor; the null check skips that call.
