@@ -217,8 +217,8 @@ public sealed class AppJobTests
         await app.Until(vm => !vm.Authenticated);
         await app.CloseAsync();
         var restarted = await relay.OpenAsync(app.DataDir);
-        var notices = new System.Collections.Concurrent.ConcurrentQueue<string>();
-        await restarted.Do(vm => vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.Notice)) notices.Enqueue(vm.Notice); });
+        var notices = new List<string>();
+        await restarted.Do(vm => vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.Notice)) notices.Add(vm.Notice); });
         await restarted.SignInAsync();
         await restarted.UnlockAsync();
         await restarted.Until(_ => notices.Contains("已确认上次发送已被电脑接收，没有重复发送"));
