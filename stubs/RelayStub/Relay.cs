@@ -248,11 +248,11 @@ public sealed class Relay(StubSettings settings)
     /// <summary>The cache key stays the same for a device, so drafts sealed under it open again.</summary>
     static string CacheKey(string account, StubDevice device) => Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes("cache-key\n" + account + "\n" + device.Id + "\n" + device.Pin)));
 
-    JsonObject Grant(string account, StubDevice device)
+    /// <summary>Hands out the unlock that ends at `until`, with the time it has left.</summary>
+    JsonObject Grant(string account, StubDevice device, DateTimeOffset until)
     {
-        var until = DateTimeOffset.UtcNow.AddMinutes(settings.UnlockMinutes);
         unlocks[(account, device.Id)] = until;
-        return new() { ["unlocked"] = true, ["cacheKey"] = CacheKey(account, device), ["remainingMs"] = settings.UnlockMinutes * 60_000 };
+        return new() { ["unlocked"] = true, ["cacheKey"] = CacheKey(account, device), ["remainingMs"] = Math.Floor((until - DateTimeOffset.UtcNow).TotalMilliseconds) };
     }
 
     async Task CommandAsync(Client client, JsonObject command)
@@ -299,13 +299,14 @@ public sealed class Relay(StubSettings settings)
                     throw new StubError("PIN 验证已过期，请重试", "challenge-expired");
                 using var key = challenge.Key;
                 if (OpenPin(challenge, command) != device.Pin) throw new StubError("PIN 不正确", "pin-invalid");
-                var grant = Grant(account, device);
+                var grant = Grant(account, device, DateTimeOffset.UtcNow.AddMinutes(settings.UnlockMinutes));
                 await PushDevicesAsync(account);
                 return grant;
             }
             case "pinResume":
                 if (!Unlocked(account, device.Id)) throw new StubError("电脑授权已过期，请输入 PIN", "resume-unavailable");
-                return Grant(account, device);
+                // A resume hands back the unlock that the PIN started; only pinUnlock starts a new one.
+                return Grant(account, device, unlocks[(account, device.Id)]);
             case "pinLock":
                 unlocks.Remove((account, device.Id));
                 await PushDevicesAsync(account);
