@@ -94,6 +94,7 @@ public partial class MainWindow : Window
         }
         if (e.PropertyName == nameof(vm.SelectedProvider)) conversations?.Refresh();
         if (e.PropertyName is nameof(vm.Connected) or nameof(vm.Status) or nameof(vm.Title) or nameof(vm.Ready)) UpdateHeading();
+        if (e.PropertyName == nameof(vm.Notice)) UiNotice.Text = vm.Notice;
         if (e.PropertyName == nameof(vm.Writable))
             foreach (QuestionAnswerState state in questionStates.Values)
             {
