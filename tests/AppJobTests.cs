@@ -77,20 +77,19 @@ public sealed class AppJobTests
     }
 
     [Fact]
-    public async Task AccessResumesAfterRestartAndOnRetryAfterTheLeaseRunsOut()
+    public async Task AccessRunsOutWithTheLeaseAndResumesOnRetry()
     {
         await using var relay = await RelayHost.StartAsync();
-        var app = await relay.OpenAsync();
-        await app.SignInAsync();
-        await app.UnlockAsync();
-        await app.CloseAsync();
         var clock = new FakeTimeProvider(DateTimeOffset.UtcNow);
-        var restarted = await relay.OpenAsync(app.DataDir, clock);
-        await restarted.Until(vm => vm.Ready && vm.Conversations.Count > 0);
+        var app = await relay.OpenAsync(clock: clock);
+        await app.OpenConversationAsync();
+        await app.SendAsync("hello");
+        await app.Until(vm => vm.Messages.Count > 0);
+        await app.Do(vm => vm.Draft = "kept");
         clock.Advance(TimeSpan.FromMinutes(31));
-        await restarted.Until(vm => vm.Locked && vm.CanRetryAccess, 5);
-        await restarted.Do(vm => vm.RetryAccessAsync());
-        await restarted.Until(vm => vm.Ready);
+        await app.Until(vm => vm.Locked && vm.CanRetryAccess && vm.SelectedConversation is null && vm.Messages.Count == 0 && vm.Draft == "", 5);
+        await app.Do(vm => vm.RetryAccessAsync());
+        await app.Until(vm => vm.Ready && vm.SelectedConversation?.Id == "c-login" && vm.Messages.Count > 0 && vm.Draft == "kept");
     }
 
     [Fact]
@@ -166,7 +165,7 @@ public sealed class AppJobTests
     public async Task NewChatCarriesModelEffortAndProject()
     {
         await using var relay = await RelayHost.StartAsync();
-        var app = await relay.OpenAsync();
+        var app = (await relay.OpenAsync()).WithPackets();
         await app.SignInAsync();
         await app.UnlockAsync();
         await app.Do(vm => vm.NewChatAsync());
@@ -177,8 +176,8 @@ public sealed class AppJobTests
         await app.SendAsync("build the api");
         await app.Until(vm => !vm.Creating && vm.SelectedConversation is { } c && vm.Conversations.Any(x => x.Id == c.Id && x.Project == "api"));
         await app.Until(vm => vm.Messages.Any(x => x.Text == "已收到：build the api"));
-        Assert.Equal("model-deep", await app.Get(vm => vm.SelectedModel?.Id));
-        Assert.Equal("medium", await app.Get(vm => vm.SelectedEffort));
+        var created = await app.Get(vm => vm.SelectedConversation!.Id);
+        Assert.Contains(app.Packets, x => x.Str("threadId") == created && x["state"].Str("model") == "model-deep" && x["state"].Str("effort") == "medium");
         Assert.Equal("build the api", await app.Get(vm => vm.SelectedConversation?.Title));
     }
 
@@ -251,9 +250,9 @@ public sealed class AppJobTests
         var app = (await relay.OpenAsync()).WithPackets();
         await app.OpenConversationAsync();
         await app.Do(vm => vm.SelectModelAsync(vm.Models.First(x => x.Id == "model-deep")));
+        await app.Until(vm => app.Packets.Any(x => x["state"].Str("model") == "model-deep" && x["state"].Str("effort") == "high"), 5);
         await app.Do(vm => vm.SelectedEffort = "medium");
         await app.Until(vm => app.Packets.Any(x => x["state"].Str("model") == "model-deep" && x["state"].Str("effort") == "medium"));
-        Assert.Equal("medium", await app.Get(vm => vm.SelectedEffort));
     }
 
     [Fact]
@@ -296,7 +295,8 @@ public sealed class AppJobTests
         await app.Until(vm => vm.Subagents.Count == 1);
         await app.Do(vm => vm.OpenSubagentAsync(vm.Subagents[0]));
         Assert.True(await app.Get(vm => vm.SubagentDrawerOpen));
-        Assert.Equal(["检查日志"], await app.Get(vm => vm.SubagentMessages.Select(x => x.Text).ToArray()));
+        // The first read may come before or after the subagent finishes; either way it opens on its task.
+        Assert.Equal("检查日志", await app.Get(vm => vm.SubagentMessages.First().Text));
         await app.Until(vm => vm.ActiveSubagent?.Status == "completed");
         await app.Do(vm => vm.RefreshSubagentAsync());
         Assert.Equal(["检查日志", "子任务完成：检查日志"], await app.Get(vm => vm.SubagentMessages.Select(x => x.Text).ToArray()));

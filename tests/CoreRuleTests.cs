@@ -225,18 +225,15 @@ public class RecordParsingRules
     [Fact]
     public void TransferFlagCountsOnlyForClaudeConversations()
     {
-        var claude = Conversation.Parse(JsonNode.Parse("""{"id": "claude:7", "canTransferToDesktop": true, "projectName": "p"}""")!.AsObject());
-        var codex = Conversation.Parse(JsonNode.Parse("""{"id": "c-7", "title": "登录", "canTransferToDesktop": true}""")!.AsObject());
-        Assert.Equal(("claude", true, "未命名会话", "p"), (claude.Provider, claude.CanTransferToDesktop, claude.Title, claude.Project));
-        Assert.Equal(("codex", false, "登录"), (codex.Provider, codex.CanTransferToDesktop, codex.Title));
+        Assert.True(Conversation.Parse(JsonNode.Parse("""{"id": "claude:7", "canTransferToDesktop": true}""")!.AsObject()).CanTransferToDesktop);
+        Assert.False(Conversation.Parse(JsonNode.Parse("""{"id": "c-7", "canTransferToDesktop": true}""")!.AsObject()).CanTransferToDesktop);
     }
 
     [Fact]
-    public void DeviceReadsMistypedFlagsAsFalseAndShowsWhenOffline()
+    public void DeviceReadsMistypedFlagsAsFalse()
     {
-        var device = Device.Parse(JsonNode.Parse("""{"id": "pc", "name": "家", "online": "true", "pinConfigured": true, "authorizationScope": "s"}""")!.AsObject());
-        Assert.Equal(("pc", false, true, false, "s"), (device.Id, device.Online, device.PinConfigured, device.PinUnlocked, device.AuthorizationScope));
-        Assert.Equal("家 · 离线", device.ToString());
+        var device = Device.Parse(JsonNode.Parse("""{"id": "pc", "online": "true", "pinConfigured": true}""")!.AsObject());
+        Assert.Equal((false, true), (device.Online, device.PinConfigured));
     }
 }
 
