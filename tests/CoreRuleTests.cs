@@ -218,6 +218,27 @@ public class RelayClientRules
         Assert.False(client.HasSession);
         Assert.Null(store.LoadSession());
     }
+
+    [Fact]
+    public async Task LogoutReplyThatClearsTheCookieForgetsTheSession()
+    {
+        var server = WebApplication.CreateSlimBuilder().Build();
+        server.Urls.Add("http://127.0.0.1:0");
+        server.MapPost("/api/logout", (HttpContext context) =>
+        {
+            context.Response.Headers.SetCookie = "session=; Path=/; Max-Age=0";
+            return Results.Json(new { });
+        });
+        await server.StartAsync();
+        await using var _ = server;
+        var store = new CredentialStore(Directory.CreateTempSubdirectory("bradezo-logout-").FullName);
+        store.SaveSession("signed-in-session-token-0001");
+        await using var client = new RelayClient(new Uri(server.Urls.First() + "/"), store, true);
+        client.RestoreSession();
+        await client.ApiAsync("logout", []);
+        Assert.False(client.HasSession);
+        Assert.Null(store.LoadSession());
+    }
 }
 
 public class RecordParsingRules

@@ -145,9 +145,10 @@ public sealed class RelayClient : IAsyncDisposable
 			if (cleared) Unauthorized?.Invoke();
 		}
 		// Any non-200 status throws with the server's error text or a status fallback, so
-		// Set-Cookie and logout handling below run only on 200.
+		// Set-Cookie and logout handling below run only on 200. A logout reply's Set-Cookie, which
+		// clears the cookie, is not read as a new session; the logout step clears it instead.
 		if (response.StatusCode != System.Net.HttpStatusCode.OK) throw new RelayException(JsonEx.Str(reply, "error", $"请求失败（{(int)response.StatusCode}）"), JsonEx.Str(reply, "errorCode"));
-		if (response.Headers.TryGetValues("Set-Cookie", out var cookies))
+		if (path != "logout" && response.Headers.TryGetValues("Set-Cookie", out var cookies))
 		{
 			foreach (var cookie in cookies)
 			{
