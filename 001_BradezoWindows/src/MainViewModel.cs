@@ -923,7 +923,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
         try { await relay.CommandAsync("subscribe", ProtocolStore.Subscription(id, thread, syncVersion, snapshot, fresh)); }
         catch (RelayException ex) when (ex.Message.Contains("no-client-found") && Writable && !thread.StartsWith("claude:"))
         {
-            await relay.CommandAsync("open", new() { ["deviceId"] = id, ["threadId"] = thread });
+            try { await relay.CommandAsync("open", new() { ["deviceId"] = id, ["threadId"] = thread }); }
+            catch (Exception openError) { if (selected == selection) Notice = SafeError(openError); return; }
             if (selected == selection) await SubscribeAsync();
         }
         catch (Exception ex) { if (selected == selection) Notice = SafeError(ex); }
@@ -1108,8 +1109,9 @@ public sealed class MainViewModel : INotifyPropertyChanged
         var rows = ChatMessage.FromState(state);
         var incomingIds = rows.Select(x => x.Id).ToHashSet();
         // Messages whose ids are gone are removed first. Then each incoming row is matched by
-        // position, replaced if changed, moved if found elsewhere, or inserted. For example,
-        // [a,b,c] with rows [a,c,d] becomes [a,c] and then [a,c,d].
+        // position, replaced if changed, moved if found elsewhere (and then compared again at its
+        // new position), or inserted. For example, [a,b,c] with rows [a,c,d] becomes [a,c] and
+        // then [a,c,d].
         for (var index = Messages.Count - 1; index >= 0; index--)
             if (!incomingIds.Contains(Messages[index].Id)) Messages.RemoveAt(index);
         for (var index = 0; index < rows.Count; index++)
@@ -1123,7 +1125,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 continue;
             }
             var existing = Messages.Select((m, i) => (message: m, index: i)).FirstOrDefault(x => x.message.Id == rows[index].Id);
-            if (existing.message is not null) Messages.Move(existing.index, index);
+            if (existing.message is not null) { Messages.Move(existing.index, index); index--; }
             else Messages.Insert(index, rows[index]);
         }
         Changed(nameof(Status)); Changed(nameof(CanStop)); Changed(nameof(CanSend)); Changed(nameof(HasMoreMessages));

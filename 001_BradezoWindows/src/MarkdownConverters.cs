@@ -59,10 +59,10 @@ public static class NativeMarkdown
     /// </summary>
     static readonly Regex Fence = new(@"^\s{0,3}(`{3,}|~{3,})(.*)$");
     /// <summary>
-    /// Group 1 holds one to six hashes that set the heading level, and any trailing hashes are
-    /// dropped from the text.
+    /// Group 1 holds one to six hashes that set the heading level, and trailing hashes that stand
+    /// after a space are dropped from the text, so "C#" keeps its hash.
     /// </summary>
-    static readonly Regex Heading = new(@"^\s{0,3}(#{1,6})\s+(.+?)\s*#*\s*$");
+    static readonly Regex Heading = new(@"^\s{0,3}(#{1,6})\s+(.+?)(?:\s+#+)?\s*$");
     /// <summary>
     /// Group 1 matches only for -, + or * bullets and stays unmatched for numbered items, which is
     /// how Render tells the two list kinds apart.
@@ -74,6 +74,11 @@ public static class NativeMarkdown
     /// paragraph.
     /// </summary>
     static readonly Regex Divider = new(@"^\s*\|?\s*:?-{3,}:?\s*(?:\|\s*:?-{3,}:?\s*)*\|?\s*$");
+    /// <summary>
+    /// A horizontal rule: three or more stars, dashes or underscores, spaces allowed between them.
+    /// It also ends a paragraph that runs into it.
+    /// </summary>
+    static readonly Regex Rule = new(@"^(?:\*\s*){3,}$|^(?:-\s*){3,}$|^(?:_\s*){3,}$");
     /// <summary>
     /// The order of the alternatives matters: links and images come first, code spans come before
     /// bold so markup inside backticks stays literal, and ** comes before single-star italic.
@@ -133,7 +138,7 @@ public static class NativeMarkdown
                 paragraph.FontSize = 24.0 - h.Groups[1].Length * 1.5; paragraph.FontWeight = FontWeights.SemiBold; paragraph.Margin = new(0, 12, 0, 7);
                 document.Blocks.Add(paragraph); i++;
             }
-            else if (Regex.IsMatch(line.Trim(), @"^(?:\*\s*){3,}$|^(?:-\s*){3,}$|^(?:_\s*){3,}$"))
+            else if (Rule.IsMatch(line.Trim()))
             {
                 document.Blocks.Add(new BlockUIContainer(new System.Windows.Controls.Border { Height = 1, Background = Brushes.LightGray, Margin = new(0, 10, 0, 10) })); i++;
             }
@@ -162,7 +167,7 @@ public static class NativeMarkdown
             else
             {
                 var paragraph = new StringBuilder(line); i++;
-                while (i < lines.Length && !string.IsNullOrWhiteSpace(lines[i]) && !Fence.IsMatch(lines[i]) && !Heading.IsMatch(lines[i]) && !ListLine.IsMatch(lines[i]) && !lines[i].TrimStart().StartsWith(">", StringComparison.Ordinal) && !(i + 1 < lines.Length && Divider.IsMatch(lines[i + 1]))) paragraph.Append('\n').Append(lines[i++]);
+                while (i < lines.Length && !string.IsNullOrWhiteSpace(lines[i]) && !Fence.IsMatch(lines[i]) && !Heading.IsMatch(lines[i]) && !Rule.IsMatch(lines[i].Trim()) && !ListLine.IsMatch(lines[i]) && !lines[i].TrimStart().StartsWith(">", StringComparison.Ordinal) && !(i + 1 < lines.Length && Divider.IsMatch(lines[i + 1]))) paragraph.Append('\n').Append(lines[i++]);
                 document.Blocks.Add(Paragraph(paragraph.ToString(), user));
             }
         }
@@ -265,9 +270,11 @@ public static class NativeMarkdown
         if (!source.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase)) return null;
         var comma = source.IndexOf(','); if (comma < 0 || !source[..comma].EndsWith(";base64", StringComparison.OrdinalIgnoreCase) || source.Length > 28 * 1024 * 1024) return null;
         // The OnLoad cache reads the whole stream during EndInit, so disposing the stream
-        // afterwards is fine. DecodePixelWidth limits decoded memory, Freeze makes the bitmap
-        // usable from other threads, and decode errors return null.
-        try { using var stream = new MemoryStream(Convert.FromBase64String(source[(comma + 1)..]), false); var img = new System.Windows.Media.Imaging.BitmapImage(); img.BeginInit(); img.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad; img.DecodePixelWidth = 1600; img.StreamSource = stream; img.EndInit(); img.Freeze(); return img; }
+        // afterwards is fine. The width is read from the header first, and only an image wider
+        // than 1600 pixels is decoded down to that width, which limits decoded memory; smaller
+        // ones keep their size. Freeze makes the bitmap usable from other threads, and decode
+        // errors return null.
+        try { using var stream = new MemoryStream(Convert.FromBase64String(source[(comma + 1)..]), false); var width = System.Windows.Media.Imaging.BitmapDecoder.Create(stream, System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.None).Frames[0].PixelWidth; stream.Position = 0; var img = new System.Windows.Media.Imaging.BitmapImage(); img.BeginInit(); img.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad; if (width > 1600) img.DecodePixelWidth = 1600; img.StreamSource = stream; img.EndInit(); img.Freeze(); return img; }
         catch (Exception ex) when (ex is FormatException or IOException or NotSupportedException or ArgumentException) { return null; }
     }
     /// <summary>
