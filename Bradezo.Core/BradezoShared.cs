@@ -88,7 +88,7 @@ namespace Bradezo.Core
         /// </summary>
         public static JsonObject Apply(JsonObject packet, JsonObject? previous)
         {
-            var base1 = (JsonObject?)packet["state"]?.DeepClone() ?? throw new RelayException("会话数据无效");
+            var merged = (JsonObject?)packet["state"]?.DeepClone() ?? throw new RelayException("会话数据无效");
             if (JsonEx.Str(packet, "type", "") == "stateDelta")
             {
                 // A delta applies only on the exact revision it was built from, which is the one
@@ -113,12 +113,12 @@ namespace Bradezo.Core
                 // Example: previous t1, t2; remove t1; upsert t3; order [t2, t3] gives the old t2
                 // and the new t3, while an order naming t1 throws.
                 if (order.Distinct().Count() != order.Length || order.Any(x => !turns.ContainsKey(x))) throw new RelayException("会话增量不完整");
-                base1["turns"] = new JsonArray(order.Select(x => (JsonNode)turns[x]).ToArray());
+                merged["turns"] = new JsonArray(order.Select(x => (JsonNode)turns[x]).ToArray());
             }
             // Both full and delta packets store their sync here for the next delta, and a packet
             // with no sync leaves null.
-            base1["_sync"] = packet["sync"]?.DeepClone();
-            return base1;
+            merged["_sync"] = packet["sync"]?.DeepClone();
+            return merged;
         }
     }
 }

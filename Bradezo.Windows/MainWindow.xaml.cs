@@ -475,13 +475,13 @@ public partial class MainWindow : Window
         if (!state.CanAnswer || string.IsNullOrEmpty(answer) || !vm.Writable || vm.Locked || vm.Busy ||
             !questionStates.TryGetValue((message.Id, question.Id), out QuestionAnswerState? current) || !ReferenceEquals(state, current))
             return;
-        ChatMessage? current_message = vm.Messages.FirstOrDefault(m => m.Id == message.Id);
-        ChatQuestion? current_question = current_message?.Questions.FirstOrDefault(q => q.Id == question.Id);
-        if (current_question == null || current_question.Answered) { state.Answered = current_question?.Answered == true; state.Changed(); return; }
+        ChatMessage? currentMessage = vm.Messages.FirstOrDefault(m => m.Id == message.Id);
+        ChatQuestion? currentQuestion = currentMessage?.Questions.FirstOrDefault(q => q.Id == question.Id);
+        if (currentQuestion == null || currentQuestion.Answered) { state.Answered = currentQuestion?.Answered == true; state.Changed(); return; }
         state.InFlight = true; state.Changed();
         try
         {
-            await vm.AnswerQuestionAsync(current_question, answer);
+            await vm.AnswerQuestionAsync(currentQuestion, answer);
             // Submitted is true only when vm.Notice equals this exact text after the call.
             state.Submitted = vm.Notice == "回复已提交，等待确认";
         }

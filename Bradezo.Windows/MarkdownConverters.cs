@@ -283,10 +283,10 @@ public static class NativeMarkdown
     /// </summary>
     internal static FrameworkElement ImageView(System.Windows.Media.Imaging.BitmapSource image, string title)
     {
-        var image_control = new System.Windows.Controls.Image { Source = image, Stretch = System.Windows.Media.Stretch.Uniform, MaxHeight = 360, MaxWidth = 640, HorizontalAlignment = HorizontalAlignment.Left, ToolTip = title };
+        var thumbnail = new System.Windows.Controls.Image { Source = image, Stretch = System.Windows.Media.Stretch.Uniform, MaxHeight = 360, MaxWidth = 640, HorizontalAlignment = HorizontalAlignment.Left, ToolTip = title };
         // Screen readers get the alt text, or a fixed fallback name when it is empty.
-        AutomationProperties.SetName(image_control, string.IsNullOrEmpty(title) ? "聊天图片" : title);
-        var button = new System.Windows.Controls.Button { Content = image_control, Background = Brushes.Transparent, BorderThickness = new(0), Padding = new(0), Margin = new(0, 5, 0, 5) };
+        AutomationProperties.SetName(thumbnail, string.IsNullOrEmpty(title) ? "聊天图片" : title);
+        var button = new System.Windows.Controls.Button { Content = thumbnail, Background = Brushes.Transparent, BorderThickness = new(0), Padding = new(0), Margin = new(0, 5, 0, 5) };
         button.Click += (_, _) =>
         {
             var owner = System.Windows.Window.GetWindow(button);

@@ -24,18 +24,18 @@ public sealed class MessagePresenter:ContentControl{
  public ChatMessage? Message{get=>(ChatMessage?)GetValue(MessageProperty);set=>SetValue(MessageProperty,value);}
  public bool ReadOnly{get=>(bool)GetValue(ReadOnlyProperty);set=>SetValue(ReadOnlyProperty,value);}
  static void Changed(DependencyObject target,DependencyPropertyChangedEventArgs e){
-  var d=(MessagePresenter)target;var oldMessage=e.OldValue as ChatMessage;var newMessage=e.NewValue as ChatMessage;
+  var presenter=(MessagePresenter)target;var oldMessage=e.OldValue as ChatMessage;var newMessage=e.NewValue as ChatMessage;
   int start=0;int end=0;string oldSelection="";string oldPrefix="";bool focused=false;
   // The selection is kept only when the new message has the same Id and something is selected. It
   // is stored as symbol offsets from ContentStart, along with the selected text and the text up to
   // its end, so the restore step can check it.
-  if(oldMessage?.Id==newMessage?.Id&&d.textView is{} old&&!old.Selection.IsEmpty){start=old.Document.ContentStart.GetOffsetToPosition(old.Selection.Start);end=old.Document.ContentStart.GetOffsetToPosition(old.Selection.End);oldSelection=old.Selection.Text;oldPrefix=new TextRange(old.Document.ContentStart,old.Selection.End).Text;focused=old.IsKeyboardFocusWithin;}
-  d.Render();
+  if(oldMessage?.Id==newMessage?.Id&&presenter.textView is{} old&&!old.Selection.IsEmpty){start=old.Document.ContentStart.GetOffsetToPosition(old.Selection.Start);end=old.Document.ContentStart.GetOffsetToPosition(old.Selection.End);oldSelection=old.Selection.Text;oldPrefix=new TextRange(old.Document.ContentStart,old.Selection.End).Text;focused=old.IsKeyboardFocusWithin;}
+  presenter.Render();
   // Offsets are reused only if the rebuilt document still holds the same selected text and the
   // same text before it. For example, offsets 5 to 8 selecting "cat" are dropped if the earlier
   // text grew by one character.
-  if(oldSelection.Length>0&&d.textView is{} current&&current.Document.ContentStart.GetPositionAtOffset(start)is{} s&&current.Document.ContentStart.GetPositionAtOffset(end)is{} en&&new TextRange(s,en).Text==oldSelection&&new TextRange(current.Document.ContentStart,en).Text==oldPrefix){
-   current.Selection.Select(s,en);
+  if(oldSelection.Length>0&&presenter.textView is{} current&&current.Document.ContentStart.GetPositionAtOffset(start)is{} startPosition&&current.Document.ContentStart.GetPositionAtOffset(end)is{} endPosition&&new TextRange(startPosition,endPosition).Text==oldSelection&&new TextRange(current.Document.ContentStart,endPosition).Text==oldPrefix){
+   current.Selection.Select(startPosition,endPosition);
    // Focus is deferred to Loaded priority because the new RichTextBox has only just been placed in
    // Content. The visibility check skips it if the view has since been hidden.
    if(focused)current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded,()=>{if(current.IsVisible)current.Focus();});
@@ -85,13 +85,13 @@ public sealed class MessagePresenter:ContentControl{
   if(message.IsUser){card.MaxWidth=650;card.HorizontalAlignment=System.Windows.HorizontalAlignment.Stretch;card.Margin=new(60,0,0,0);}
   // Tool messages start collapsed, and the header falls back to a fixed label when Title is blank.
   if(message.IsTool){
-   var exp=new System.Windows.Controls.Expander{
+   var expander=new System.Windows.Controls.Expander{
     Header=string.IsNullOrWhiteSpace(message.Title)?"执行记录":message.Title,
     Content=card,
     Foreground=Brushes.DimGray,
     IsExpanded=false
    };
-   Content=exp;return;
+   Content=expander;return;
   }
   Content=card;
  }
