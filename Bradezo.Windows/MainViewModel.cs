@@ -595,8 +595,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             // Each restore gets a new request number. For example, if restore 3 is still finishing
             // when restore 4 starts for the same device, the finally of 3 sees 4 in the map and
             // leaves it.
-            var request = accessRequestEpoch + 1;
-            accessRequestEpoch = request;
+            var request = ++accessRequestEpoch;
             accessRestores[id] = request; Changed(nameof(Status));
             try
             {
@@ -1168,7 +1167,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     {
         if (restoring || disposed) return;
         draftSave?.Cancel(); draftSave?.Dispose(); draftSave = new();
-        var cancellation = draftSave.Token; _ = SaveLaterAsync(cancellation);
+        _ = SaveLaterAsync(draftSave.Token);
     }
     private async Task SaveLaterAsync(CancellationToken cancellation)
     {
